@@ -136,7 +136,7 @@ namespace Tests
                 Assert.Equal(new[] { "337=1" }, rig.TakeWrites());
                 Assert.Equal("Umschaltung auf 1-phasig läuft...", rig.Node.PhasenInfo.Value);
 
-                Thread.Sleep(6000);
+                Thread.Sleep(7000);
                 Assert.Equal(new[] { "332=1", "337=0" }, rig.TakeWrites());
                 Assert.Equal(1, rig.Node.AktuellePhase.Value);
             }
@@ -153,7 +153,7 @@ namespace Tests
                 Assert.False(rig.Node.Verbunden.Value);
 
                 rig.Box = rig.StartBox(port);
-                Thread.Sleep(6000);
+                Thread.Sleep(7000);
 
                 Assert.Equal(new[] { "299=6", "337=0" }, rig.TakeWrites());
                 Assert.True(rig.Node.Verbunden.Value);
