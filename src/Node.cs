@@ -14,9 +14,9 @@ namespace evrelia.Logic.GoECharger
     public class Node : LogicNodeBase
     {
         // ── Services ───────────────────────────────────────────────────────────────
-        private readonly ITypeService s;
+        private readonly ITypeService typeService;
         private readonly IPersistenceService t;
-        private readonly ISchedulerService u;
+        private readonly ISchedulerService schedulerService;
 
         // ── Verbindung ─────────────────────────────────────────────────────────────
         private int failureCount;
@@ -167,46 +167,46 @@ namespace evrelia.Logic.GoECharger
         public Node(INodeContext context)
             : base(context)
         {
-            s = context.GetService<ITypeService>();
+            typeService = context.GetService<ITypeService>();
             t = context.GetService<IPersistenceService>();
-            u = context.GetService<ISchedulerService>();
-            IPAdresse = s.CreateString("STRING", "IP-Adresse", "192.168.1.100");
-            Port = s.CreateInt("INTEGER", "Port", 502);
-            UnitIdentifier = s.CreateInt("INTEGER", "Unit-ID", 1);
-            Trigger = s.CreateBool("BINARY", "Trigger", false);
-            LadestromSollwertA = s.CreateDouble("NUMBER", "Ladestrom Sollwert (A)", 6.0);
-            LadenFreigeben = s.CreateBool("BINARY", "Laden freigeben", true);
-            PhasenAutoEnable = s.CreateBool("BINARY", "Phasen-Automatik aktiv", false);
-            UeberschussLeistungW = s.CreateDouble("NUMBER", "Überschussleistung (W)", 0.0);
-            Schwelle_1PhasigW = s.CreateDouble("NUMBER", "Schwelle 1-phasig (W)", 3500.0);
-            Schwelle_3PhasigW = s.CreateDouble("NUMBER", "Schwelle 3-phasig (W)", 4500.0);
-            SanfteUmschaltung = s.CreateBool("BINARY", "Sanfte Umschaltung", false);
-            LizenzKey = s.CreateString("STRING", "Lizenzschlüssel", "");
+            schedulerService = context.GetService<ISchedulerService>();
+            IPAdresse = typeService.CreateString("STRING", "IP-Adresse", "192.168.1.100");
+            Port = typeService.CreateInt("INTEGER", "Port", 502);
+            UnitIdentifier = typeService.CreateInt("INTEGER", "Unit-ID", 1);
+            Trigger = typeService.CreateBool("BINARY", "Trigger", false);
+            LadestromSollwertA = typeService.CreateDouble("NUMBER", "Ladestrom Sollwert (A)", 6.0);
+            LadenFreigeben = typeService.CreateBool("BINARY", "Laden freigeben", true);
+            PhasenAutoEnable = typeService.CreateBool("BINARY", "Phasen-Automatik aktiv", false);
+            UeberschussLeistungW = typeService.CreateDouble("NUMBER", "Überschussleistung (W)", 0.0);
+            Schwelle_1PhasigW = typeService.CreateDouble("NUMBER", "Schwelle 1-phasig (W)", 3500.0);
+            Schwelle_3PhasigW = typeService.CreateDouble("NUMBER", "Schwelle 3-phasig (W)", 4500.0);
+            SanfteUmschaltung = typeService.CreateBool("BINARY", "Sanfte Umschaltung", false);
+            LizenzKey = typeService.CreateString("STRING", "Lizenzschlüssel", "");
 
-            AutoStatus = s.CreateInt("INTEGER", "Auto-Status", 0);
-            AutoStatusText = s.CreateString("STRING", "Auto-Status Text", "");
-            Laedt = s.CreateBool("BINARY", "Lädt", false);
-            Fehlercode = s.CreateInt("INTEGER", "Fehlercode", 0);
-            FehlerText = s.CreateString("STRING", "Fehler Text", "");
-            StromL1A = s.CreateDouble("NUMBER", "Strom L1 (A)", 0.0);
-            StromL2A = s.CreateDouble("NUMBER", "Strom L2 (A)", 0.0);
-            StromL3A = s.CreateDouble("NUMBER", "Strom L3 (A)", 0.0);
-            SpannungL1V = s.CreateDouble("NUMBER", "Spannung L1 (V)", 0.0);
-            SpannungL2V = s.CreateDouble("NUMBER", "Spannung L2 (V)", 0.0);
-            SpannungL3V = s.CreateDouble("NUMBER", "Spannung L3 (V)", 0.0);
-            LeistungW = s.CreateDouble("NUMBER", "Leistung (W)", 0.0);
-            GesamtenergieKWh = s.CreateDouble("NUMBER", "Gesamtenergie (kWh)", 0.0);
-            SitzungsenergieKWh = s.CreateDouble("NUMBER", "Sitzungsenergie (kWh)", 0.0);
-            AktuellePhase = s.CreateInt("INTEGER", "Aktuelle Phase (1 oder 3)", 3);
-            PhasenInfo = s.CreateString("STRING", "Phasen-Info", "");
-            VerfuegbarePhasen = s.CreateInt("INTEGER", "Netzphasen", 0);
-            LetzteUmschaltung = s.CreateString("STRING", "Letzte Umschaltung", "");
-            Verbunden = s.CreateBool("BINARY", "Verbunden", false);
-            Fehler = s.CreateBool("BINARY", "Fehler", false);
-            Diagnose = s.CreateString("STRING", "Diagnose", "");
-            LizenzGueltig = s.CreateBool("BINARY", "Lizenz gültig", false);
-            MacAdresse = s.CreateString("STRING", "MAC-Adresse", "");
-            LizenzStatus = s.CreateString("STRING", "Lizenz-Status", "");
+            AutoStatus = typeService.CreateInt("INTEGER", "Auto-Status", 0);
+            AutoStatusText = typeService.CreateString("STRING", "Auto-Status Text", "");
+            Laedt = typeService.CreateBool("BINARY", "Lädt", false);
+            Fehlercode = typeService.CreateInt("INTEGER", "Fehlercode", 0);
+            FehlerText = typeService.CreateString("STRING", "Fehler Text", "");
+            StromL1A = typeService.CreateDouble("NUMBER", "Strom L1 (A)", 0.0);
+            StromL2A = typeService.CreateDouble("NUMBER", "Strom L2 (A)", 0.0);
+            StromL3A = typeService.CreateDouble("NUMBER", "Strom L3 (A)", 0.0);
+            SpannungL1V = typeService.CreateDouble("NUMBER", "Spannung L1 (V)", 0.0);
+            SpannungL2V = typeService.CreateDouble("NUMBER", "Spannung L2 (V)", 0.0);
+            SpannungL3V = typeService.CreateDouble("NUMBER", "Spannung L3 (V)", 0.0);
+            LeistungW = typeService.CreateDouble("NUMBER", "Leistung (W)", 0.0);
+            GesamtenergieKWh = typeService.CreateDouble("NUMBER", "Gesamtenergie (kWh)", 0.0);
+            SitzungsenergieKWh = typeService.CreateDouble("NUMBER", "Sitzungsenergie (kWh)", 0.0);
+            AktuellePhase = typeService.CreateInt("INTEGER", "Aktuelle Phase (1 oder 3)", 3);
+            PhasenInfo = typeService.CreateString("STRING", "Phasen-Info", "");
+            VerfuegbarePhasen = typeService.CreateInt("INTEGER", "Netzphasen", 0);
+            LetzteUmschaltung = typeService.CreateString("STRING", "Letzte Umschaltung", "");
+            Verbunden = typeService.CreateBool("BINARY", "Verbunden", false);
+            Fehler = typeService.CreateBool("BINARY", "Fehler", false);
+            Diagnose = typeService.CreateString("STRING", "Diagnose", "");
+            LizenzGueltig = typeService.CreateBool("BINARY", "Lizenz gültig", false);
+            MacAdresse = typeService.CreateString("STRING", "MAC-Adresse", "");
+            LizenzStatus = typeService.CreateString("STRING", "Lizenz-Status", "");
             MacAdresse.Value = App.Resources.A.m();
             LizenzStatus.Value = "Warte auf Prüfung...";
 
@@ -460,7 +460,7 @@ namespace evrelia.Logic.GoECharger
                 {
                     // Charging stays blocked for 5 s before PerformPhaseSwitch writes the new
                     // phase and restores the enable.
-                    phaseSwitchToken = u.InvokeIn(TimeSpan.FromSeconds(5.0), PerformPhaseSwitch);
+                    phaseSwitchToken = schedulerService.InvokeIn(TimeSpan.FromSeconds(5.0), PerformPhaseSwitch);
                 }
                 catch
                 {
@@ -761,14 +761,14 @@ namespace evrelia.Logic.GoECharger
         }
         private void StartSchedulerJob()
         {
-            if (schedulerStarted || u == null)
+            if (schedulerStarted || schedulerService == null)
             {
                 return;
             }
             try
             {
                 // First tick 5 s after start. Later ticks re-arm every 60 s.
-                timerToken = u.InvokeIn(TimeSpan.FromSeconds(5.0), OnSchedulerTimerInternal);
+                timerToken = schedulerService.InvokeIn(TimeSpan.FromSeconds(5.0), OnSchedulerTimerInternal);
                 schedulerStarted = true;
             }
             catch
@@ -798,7 +798,7 @@ namespace evrelia.Logic.GoECharger
                 try
                 {
                     // Re-armed in finally so an exception in the tick never stops the timer.
-                    timerToken = u.InvokeIn(TimeSpan.FromSeconds(60.0), OnSchedulerTimerInternal);
+                    timerToken = schedulerService.InvokeIn(TimeSpan.FromSeconds(60.0), OnSchedulerTimerInternal);
                 }
                 catch
                 {
