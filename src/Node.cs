@@ -314,26 +314,26 @@ namespace evrelia.Logic.GoECharger
 
         private ModbusClient OpenConnection()
         {
-            string text = IPAdresse.HasValue && !string.IsNullOrWhiteSpace(IPAdresse.Value) ? IPAdresse.Value.Trim() : "192.168.1.100";
-            int num = Port.HasValue ? Port.Value : 502;
-            int num2 = UnitIdentifier.HasValue ? UnitIdentifier.Value : 1;
+            string host = IPAdresse.HasValue && !string.IsNullOrWhiteSpace(IPAdresse.Value) ? IPAdresse.Value.Trim() : "192.168.1.100";
+            int port = Port.HasValue ? Port.Value : 502;
+            int unitId = UnitIdentifier.HasValue ? UnitIdentifier.Value : 1;
             // Clamped to 0..255 so the byte cast below cannot wrap, e.g. 300 becomes 255 rather
             // than 44.
-            if (num2 < 0)
+            if (unitId < 0)
             {
-                num2 = 0;
+                unitId = 0;
             }
-            if (num2 > 255)
+            if (unitId > 255)
             {
-                num2 = 255;
+                unitId = 255;
             }
 
             ModbusClient modbusClient = new ModbusClient
             {
                 ConnectionTimeout = 5000,
-                UnitIdentifier = (byte)num2
+                UnitIdentifier = (byte)unitId
             };
-            modbusClient.Connect(text, num);
+            modbusClient.Connect(host, port);
 
             // Turned into an exception so callers handle a refused connection through their normal
             // catch path.
@@ -382,17 +382,17 @@ namespace evrelia.Logic.GoECharger
         {
             // Rounded, then clamped to 6..32 A. Math.Round rounds halves to even, so 16.5 becomes
             // 16, 5.4 becomes 6 and 40 becomes 32.
-            int num = (int)Math.Round((LadestromSollwertA.HasValue ? LadestromSollwertA.Value : 6.0));
-            if (num < 6)
+            int current = (int)Math.Round((LadestromSollwertA.HasValue ? LadestromSollwertA.Value : 6.0));
+            if (current < 6)
             {
-                num = 6;
+                current = 6;
             }
-            if (num > 32)
+            if (current > 32)
             {
-                num = 32;
+                current = 32;
             }
 
-            WriteReg(c, 299, num);
+            WriteReg(c, 299, current);
         }
 
         /// <summary>
@@ -434,8 +434,8 @@ namespace evrelia.Logic.GoECharger
         private void ManagePhaseSwitching(ModbusClient c)
         {
             // DetectPhaseFromSurplus only ever returns the opposite phase or the current one.
-            int num = DetectPhaseFromSurplus(UeberschussLeistungW.Value);
-            if (num == currentPhase)
+            int newPhase = DetectPhaseFromSurplus(UeberschussLeistungW.Value);
+            if (newPhase == currentPhase)
             {
                 return;
             }
@@ -449,13 +449,13 @@ namespace evrelia.Logic.GoECharger
             lastPhaseSwitch = DateTime.Now;
             // A soft switch only applies while charging is allowed. Otherwise there is nothing to
             // pause, and the phase register is written directly.
-            bool flag = SanfteUmschaltung.HasValue && SanfteUmschaltung.Value && GetEnable();
-            if (flag)
+            bool softSwitch = SanfteUmschaltung.HasValue && SanfteUmschaltung.Value && GetEnable();
+            if (softSwitch)
             {
                 WriteEnable(c, false);
-                targetPhase = num;
+                targetPhase = newPhase;
                 phaseSwitchPending = true;
-                PhasenInfo.Value = "Umschaltung auf " + num + "-phasig läuft...";
+                PhasenInfo.Value = "Umschaltung auf " + newPhase + "-phasig läuft...";
                 try
                 {
                     // Charging stays blocked for 5 s before PerformPhaseSwitch writes the new
@@ -468,15 +468,15 @@ namespace evrelia.Logic.GoECharger
                     // charging is re-enabled, so it is never left blocked.
                     phaseSwitchPending = false;
                     // Register 332 takes 1 for one phase and 2 for three phases.
-                    WriteReg(c, 332, num == 1 ? 1 : 2);
+                    WriteReg(c, 332, newPhase == 1 ? 1 : 2);
                     WriteEnable(c, true);
-                    ApplyCachedPhase(num);
+                    ApplyCachedPhase(newPhase);
                 }
             }
             else
             {
-                WriteReg(c, 332, num == 1 ? 1 : 2);
-                ApplyCachedPhase(num);
+                WriteReg(c, 332, newPhase == 1 ? 1 : 2);
+                ApplyCachedPhase(newPhase);
             }
         }
 
@@ -546,13 +546,13 @@ namespace evrelia.Logic.GoECharger
         /// </summary>
         private int DetectPhaseFromSurplus(double surplus)
         {
-            double num = (Schwelle_1PhasigW.HasValue ? Schwelle_1PhasigW.Value : 3500.0);
-            double num2 = (Schwelle_3PhasigW.HasValue ? Schwelle_3PhasigW.Value : 4500.0);
-            if (surplus < num && currentPhase == 3)
+            double threshold1Phase = (Schwelle_1PhasigW.HasValue ? Schwelle_1PhasigW.Value : 3500.0);
+            double threshold3Phase = (Schwelle_3PhasigW.HasValue ? Schwelle_3PhasigW.Value : 4500.0);
+            if (surplus < threshold1Phase && currentPhase == 3)
             {
                 return 1;
             }
-            if (surplus > num2 && currentPhase == 1)
+            if (surplus > threshold3Phase && currentPhase == 1)
             {
                 return 3;
             }
