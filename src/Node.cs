@@ -567,112 +567,112 @@ namespace evrelia.Logic.GoECharger
             // counts a failure. Outputs already updated in this call keep their new values.
             try
             {
-                int[] array = c.ReadInputRegisters(100, 1);
-                if (array != null && array.Length >= 1)
+                int[] statusRegisters = c.ReadInputRegisters(100, 1);
+                if (statusRegisters != null && statusRegisters.Length >= 1)
                 {
-                    int num = GetU16(array[0]);
-                    AutoStatus.Value = num;
-                    AutoStatusText.Value = GetStatusText(num);
+                    int status = GetU16(statusRegisters[0]);
+                    AutoStatus.Value = status;
+                    AutoStatusText.Value = GetStatusText(status);
                     // Only status 2 counts as charging.
-                    Laedt.Value = num == 2;
+                    Laedt.Value = status == 2;
                 }
 
-                int[] array2 = c.ReadInputRegisters(107, 1);
-                if (array2 != null && array2.Length >= 1)
+                int[] errorRegisters = c.ReadInputRegisters(107, 1);
+                if (errorRegisters != null && errorRegisters.Length >= 1)
                 {
-                    int num2 = GetU16(array2[0]);
-                    Fehlercode.Value = num2;
-                    FehlerText.Value = GetErrorText(num2);
+                    int errorCode = GetU16(errorRegisters[0]);
+                    Fehlercode.Value = errorCode;
+                    FehlerText.Value = GetErrorText(errorCode);
                 }
 
                 // Each 32-bit value spans two registers, low word first.
-                int[] array3 = c.ReadInputRegisters(108, 6);
-                if (array3 != null && array3.Length >= 6)
+                int[] voltageRegisters = c.ReadInputRegisters(108, 6);
+                if (voltageRegisters != null && voltageRegisters.Length >= 6)
                 {
-                    SpannungL1V.Value = MakeU32(array3[0], array3[1]);
-                    SpannungL2V.Value = MakeU32(array3[2], array3[3]);
-                    SpannungL3V.Value = MakeU32(array3[4], array3[5]);
+                    SpannungL1V.Value = MakeU32(voltageRegisters[0], voltageRegisters[1]);
+                    SpannungL2V.Value = MakeU32(voltageRegisters[2], voltageRegisters[3]);
+                    SpannungL3V.Value = MakeU32(voltageRegisters[4], voltageRegisters[5]);
                 }
 
-                int[] array4 = c.ReadInputRegisters(114, 6);
-                if (array4 != null && array4.Length >= 6)
+                int[] currentRegisters = c.ReadInputRegisters(114, 6);
+                if (currentRegisters != null && currentRegisters.Length >= 6)
                 {
                     // Raw tenths of an ampere, e.g. 163 becomes 16.3 A.
-                    StromL1A.Value = Math.Round((double)MakeU32(array4[0], array4[1]) / 10.0, 1);
-                    StromL2A.Value = Math.Round((double)MakeU32(array4[2], array4[3]) / 10.0, 1);
-                    StromL3A.Value = Math.Round((double)MakeU32(array4[4], array4[5]) / 10.0, 1);
+                    StromL1A.Value = Math.Round((double)MakeU32(currentRegisters[0], currentRegisters[1]) / 10.0, 1);
+                    StromL2A.Value = Math.Round((double)MakeU32(currentRegisters[2], currentRegisters[3]) / 10.0, 1);
+                    StromL3A.Value = Math.Round((double)MakeU32(currentRegisters[4], currentRegisters[5]) / 10.0, 1);
                 }
 
-                int[] array5 = c.ReadInputRegisters(120, 2);
-                if (array5 != null && array5.Length >= 2)
+                int[] powerRegisters = c.ReadInputRegisters(120, 2);
+                if (powerRegisters != null && powerRegisters.Length >= 2)
                 {
                     // Raw hundredths of a watt, rounded to whole watts, e.g. 1153400 becomes 11534
                     // W.
-                    LeistungW.Value = Math.Round((double)MakeU32(array5[0], array5[1]) / 100.0, 0);
+                    LeistungW.Value = Math.Round((double)MakeU32(powerRegisters[0], powerRegisters[1]) / 100.0, 0);
                 }
 
-                int[] array6 = c.ReadInputRegisters(RegisterTotalEnergy, 2);
-                if (array6 != null && array6.Length >= 2)
+                int[] totalEnergyRegisters = c.ReadInputRegisters(RegisterTotalEnergy, 2);
+                if (totalEnergyRegisters != null && totalEnergyRegisters.Length >= 2)
                 {
                     // Raw tenths of a kWh, e.g. 12345 becomes 1234.5 kWh.
-                    GesamtenergieKWh.Value = Math.Round((double)MakeU32(array6[0], array6[1]) / 10.0, 1);
+                    GesamtenergieKWh.Value = Math.Round((double)MakeU32(totalEnergyRegisters[0], totalEnergyRegisters[1]) / 10.0, 1);
                 }
 
-                int[] array7 = c.ReadInputRegisters(RegisterSessionEnergy, 2);
-                if (array7 != null && array7.Length >= 2)
+                int[] sessionEnergyRegisters = c.ReadInputRegisters(RegisterSessionEnergy, 2);
+                if (sessionEnergyRegisters != null && sessionEnergyRegisters.Length >= 2)
                 {
                     // Divided by 360000 to give kWh, e.g. 3600000 becomes 10.000 kWh.
-                    SitzungsenergieKWh.Value = Math.Round((double)MakeU32(array7[0], array7[1]) / 360000.0, 3);
+                    SitzungsenergieKWh.Value = Math.Round((double)MakeU32(sessionEnergyRegisters[0], sessionEnergyRegisters[1]) / 360000.0, 3);
                 }
 
-                int num3 = 0;
-                int[] array8 = c.ReadInputRegisters(RegisterPhaseMask, 1);
-                if (array8 != null && array8.Length >= 1)
+                int phaseMask = 0;
+                int[] phaseMaskRegisters = c.ReadInputRegisters(RegisterPhaseMask, 1);
+                if (phaseMaskRegisters != null && phaseMaskRegisters.Length >= 1)
                 {
-                    num3 = GetU16(array8[0]);
+                    phaseMask = GetU16(phaseMaskRegisters[0]);
                 }
 
                 // The mask holds two 3-bit groups, bits 0-2 and bits 3-5. For example, 57 (binary
                 // 111001) gives counts 1 and 3, so the maximum here is 3 and the minimum below is
                 // 1. A failed read leaves the mask at 0, giving 0 for both.
-                VerfuegbarePhasen.Value = Math.Max(CountPhasesInMask(num3 & 7), CountPhasesInMask((num3 >> 3) & 7));
-                int num4 = Math.Min(CountPhasesInMask(num3 & 7), CountPhasesInMask((num3 >> 3) & 7));
+                VerfuegbarePhasen.Value = Math.Max(CountPhasesInMask(phaseMask & 7), CountPhasesInMask((phaseMask >> 3) & 7));
+                int minPhases = Math.Min(CountPhasesInMask(phaseMask & 7), CountPhasesInMask((phaseMask >> 3) & 7));
 
                 // A phase counts as used when its current is at least 1.0 A. This uses the values
                 // read just above.
-                int num5 = ((StromL1A.Value >= 1.0) ? 1 : 0) + ((StromL2A.Value >= 1.0) ? 1 : 0) + ((StromL3A.Value >= 1.0) ? 1 : 0);
-                int[] array9 = c.ReadHoldingRegisters(332, 1);
+                int usedPhases = ((StromL1A.Value >= 1.0) ? 1 : 0) + ((StromL2A.Value >= 1.0) ? 1 : 0) + ((StromL3A.Value >= 1.0) ? 1 : 0);
+                int[] phaseModeRegisters = c.ReadHoldingRegisters(332, 1);
                 // Skipped during a soft switch so the old register setting does not overwrite the
                 // target phase.
-                if (array9 != null && array9.Length >= 1 && !phaseSwitchPending)
+                if (phaseModeRegisters != null && phaseModeRegisters.Length >= 1 && !phaseSwitchPending)
                 {
-                    int num6 = GetU16(array9[0]);
-                    string text;
-                    if (num6 == 1)
+                    int phaseMode = GetU16(phaseModeRegisters[0]);
+                    string mode;
+                    if (phaseMode == 1)
                     {
                         currentPhase = 1;
-                        text = "Fest 1-phasig";
+                        mode = "Fest 1-phasig";
                     }
-                    else if (num6 == 2)
+                    else if (phaseMode == 2)
                     {
                         currentPhase = 3;
-                        text = "Fest 3-phasig";
+                        mode = "Fest 3-phasig";
                     }
                     else
                     {
                         // Any value other than 1 or 2 means automatic. The phase is then taken
                         // from the smaller mask group, and only a count of exactly 1 gives one
                         // phase.
-                        currentPhase = ((num4 == 1) ? 1 : 3);
-                        text = "Automatik";
+                        currentPhase = ((minPhases == 1) ? 1 : 3);
+                        mode = "Automatik";
                     }
                     AktuellePhase.Value = currentPhase;
-                    string text2 = text + ", Wallbox " + currentPhase + "-phasig";
-                    if (Laedt.Value && num5 > 0)
+                    string info = mode + ", Wallbox " + currentPhase + "-phasig";
+                    if (Laedt.Value && usedPhases > 0)
                     {
-                        text2 = text2 + ", Fahrzeug lädt " + num5 + "-phasig";
+                        info = info + ", Fahrzeug lädt " + usedPhases + "-phasig";
                     }
-                    PhasenInfo.Value = text2;
+                    PhasenInfo.Value = info;
                 }
             }
             catch (Exception ex)
@@ -683,13 +683,13 @@ namespace evrelia.Logic.GoECharger
 
         private static int CountPhasesInMask(int mask)
         {
-            int num = 0;
+            int count = 0;
             while (mask != 0)
             {
-                num += (mask & 1);
+                count += (mask & 1);
                 mask >>= 1;
             }
-            return num;
+            return count;
         }
         private static int GetU16(int raw)
         {
