@@ -372,8 +372,7 @@ namespace evrelia.Logic.GoECharger
         private static void WriteEnable(ModbusClient c, bool enable)
         {
             // Inverted: register 337 takes 1 to block charging and 0 to allow it.
-            int value = ((!enable) ? 1 : 0);
-            WriteReg(c, 337, value);
+            WriteReg(c, 337, enable ? 0 : 1);
         }
 
         // ── Strom ──────────────────────────────────────────────────────────────────
@@ -382,7 +381,7 @@ namespace evrelia.Logic.GoECharger
         {
             // Rounded, then clamped to 6..32 A. Math.Round rounds halves to even, so 16.5 becomes
             // 16, 5.4 becomes 6 and 40 becomes 32.
-            int current = (int)Math.Round((LadestromSollwertA.HasValue ? LadestromSollwertA.Value : 6.0));
+            int current = (int)Math.Round(LadestromSollwertA.HasValue ? LadestromSollwertA.Value : 6.0);
             if (current < 6)
             {
                 current = 6;
@@ -546,8 +545,8 @@ namespace evrelia.Logic.GoECharger
         /// </summary>
         private int DetectPhaseFromSurplus(double surplus)
         {
-            double threshold1Phase = (Schwelle_1PhasigW.HasValue ? Schwelle_1PhasigW.Value : 3500.0);
-            double threshold3Phase = (Schwelle_3PhasigW.HasValue ? Schwelle_3PhasigW.Value : 4500.0);
+            double threshold1Phase = Schwelle_1PhasigW.HasValue ? Schwelle_1PhasigW.Value : 3500.0;
+            double threshold3Phase = Schwelle_3PhasigW.HasValue ? Schwelle_3PhasigW.Value : 4500.0;
             if (surplus < threshold1Phase && currentPhase == 3)
             {
                 return 1;
@@ -598,9 +597,9 @@ namespace evrelia.Logic.GoECharger
                 if (currentRegisters != null && currentRegisters.Length >= 6)
                 {
                     // Raw tenths of an ampere, e.g. 163 becomes 16.3 A.
-                    StromL1A.Value = Math.Round((double)MakeU32(currentRegisters[0], currentRegisters[1]) / 10.0, 1);
-                    StromL2A.Value = Math.Round((double)MakeU32(currentRegisters[2], currentRegisters[3]) / 10.0, 1);
-                    StromL3A.Value = Math.Round((double)MakeU32(currentRegisters[4], currentRegisters[5]) / 10.0, 1);
+                    StromL1A.Value = Math.Round(MakeU32(currentRegisters[0], currentRegisters[1]) / 10.0, 1);
+                    StromL2A.Value = Math.Round(MakeU32(currentRegisters[2], currentRegisters[3]) / 10.0, 1);
+                    StromL3A.Value = Math.Round(MakeU32(currentRegisters[4], currentRegisters[5]) / 10.0, 1);
                 }
 
                 int[] powerRegisters = c.ReadInputRegisters(120, 2);
@@ -608,21 +607,21 @@ namespace evrelia.Logic.GoECharger
                 {
                     // Raw hundredths of a watt, rounded to whole watts, e.g. 1153400 becomes 11534
                     // W.
-                    LeistungW.Value = Math.Round((double)MakeU32(powerRegisters[0], powerRegisters[1]) / 100.0, 0);
+                    LeistungW.Value = Math.Round(MakeU32(powerRegisters[0], powerRegisters[1]) / 100.0, 0);
                 }
 
                 int[] totalEnergyRegisters = c.ReadInputRegisters(RegisterTotalEnergy, 2);
                 if (totalEnergyRegisters != null && totalEnergyRegisters.Length >= 2)
                 {
                     // Raw tenths of a kWh, e.g. 12345 becomes 1234.5 kWh.
-                    GesamtenergieKWh.Value = Math.Round((double)MakeU32(totalEnergyRegisters[0], totalEnergyRegisters[1]) / 10.0, 1);
+                    GesamtenergieKWh.Value = Math.Round(MakeU32(totalEnergyRegisters[0], totalEnergyRegisters[1]) / 10.0, 1);
                 }
 
                 int[] sessionEnergyRegisters = c.ReadInputRegisters(RegisterSessionEnergy, 2);
                 if (sessionEnergyRegisters != null && sessionEnergyRegisters.Length >= 2)
                 {
                     // Divided by 360000 to give kWh, e.g. 3600000 becomes 10.000 kWh.
-                    SitzungsenergieKWh.Value = Math.Round((double)MakeU32(sessionEnergyRegisters[0], sessionEnergyRegisters[1]) / 360000.0, 3);
+                    SitzungsenergieKWh.Value = Math.Round(MakeU32(sessionEnergyRegisters[0], sessionEnergyRegisters[1]) / 360000.0, 3);
                 }
 
                 int phaseMask = 0;
@@ -640,7 +639,7 @@ namespace evrelia.Logic.GoECharger
 
                 // A phase counts as used when its current is at least 1.0 A. This uses the values
                 // read just above.
-                int usedPhases = ((StromL1A.Value >= 1.0) ? 1 : 0) + ((StromL2A.Value >= 1.0) ? 1 : 0) + ((StromL3A.Value >= 1.0) ? 1 : 0);
+                int usedPhases = (StromL1A.Value >= 1.0 ? 1 : 0) + (StromL2A.Value >= 1.0 ? 1 : 0) + (StromL3A.Value >= 1.0 ? 1 : 0);
                 int[] phaseModeRegisters = c.ReadHoldingRegisters(332, 1);
                 // Skipped during a soft switch so the old register setting does not overwrite the
                 // target phase.
@@ -663,7 +662,7 @@ namespace evrelia.Logic.GoECharger
                         // Any value other than 1 or 2 means automatic. The phase is then taken
                         // from the smaller mask group, and only a count of exactly 1 gives one
                         // phase.
-                        currentPhase = ((minPhases == 1) ? 1 : 3);
+                        currentPhase = minPhases == 1 ? 1 : 3;
                         mode = "Automatik";
                     }
                     AktuellePhase.Value = currentPhase;
@@ -686,7 +685,7 @@ namespace evrelia.Logic.GoECharger
             int count = 0;
             while (mask != 0)
             {
-                count += (mask & 1);
+                count += mask & 1;
                 mask >>= 1;
             }
             return count;
